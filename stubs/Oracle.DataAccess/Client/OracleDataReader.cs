@@ -2,6 +2,7 @@
 // the data reader, over a PostgreSQL reader or over the rows of a fetched ref cursor.
 using System;
 using System.Collections;
+using System.Data;
 using System.Data.Common;
 
 namespace Oracle.DataAccess.Client
@@ -41,6 +42,7 @@ namespace Oracle.DataAccess.Client
         public override string GetName(int ordinal) => inner.GetName(ordinal);
         public override int GetOrdinal(string name) => inner.GetOrdinal(name);
         public override string GetString(int ordinal) => inner.GetString(ordinal);
+        public override DataTable GetSchemaTable() => inner.GetSchemaTable();
         public override object GetValue(int ordinal) => inner.GetValue(ordinal);
         public override int GetValues(object[] values) => inner.GetValues(values);
         public override bool IsDBNull(int ordinal) => inner.IsDBNull(ordinal);
