@@ -57,13 +57,28 @@ namespace QWPlatform.OraDataAccess.Provider
         }
 
         /// <summary>
+        /// 准备并执行命令,执行后清除命令上的参数(参数对象仍保留输出值)
+        /// </summary>
+        private static T Execute<T>(OracleConnection connection, OracleTransaction transaction, CommandType commandType, string commandText,
+            OracleParameter[] commandParameters, Func<OracleCommand, T> run)
+        {
+            using (OracleCommand command = new OracleCommand())
+            {
+                PrepareCommand(command, connection, transaction, commandType, commandText, commandParameters);
+                T result = run(command);
+                command.Parameters.Clear();
+                return result;
+            }
+        }
+
+        /// <summary>
         /// 执行非查询命令,返回影响行数
         /// </summary>
         public static int ExecuteNonQuery(string connectionString, CommandType commandType, string commandText, params OracleParameter[] commandParameters)
         {
             using (OracleConnection connection = new OracleConnection(connectionString))
             {
-                return ExecuteNonQuery(connection, null, commandType, commandText, commandParameters);
+                return Execute(connection, null, commandType, commandText, commandParameters, c => c.ExecuteNonQuery());
             }
         }
 
@@ -73,18 +88,7 @@ namespace QWPlatform.OraDataAccess.Provider
         public static int ExecuteNonQuery(OracleTransaction transaction, CommandType commandType, string commandText, params OracleParameter[] commandParameters)
         {
             if (transaction == null) throw new ArgumentNullException("transaction");
-            return ExecuteNonQuery(transaction.Connection, transaction, commandType, commandText, commandParameters);
-        }
-
-        private static int ExecuteNonQuery(OracleConnection connection, OracleTransaction transaction, CommandType commandType, string commandText, OracleParameter[] commandParameters)
-        {
-            using (OracleCommand command = new OracleCommand())
-            {
-                PrepareCommand(command, connection, transaction, commandType, commandText, commandParameters);
-                int result = command.ExecuteNonQuery();
-                command.Parameters.Clear();
-                return result;
-            }
+            return Execute(transaction.Connection, transaction, commandType, commandText, commandParameters, c => c.ExecuteNonQuery());
         }
 
         /// <summary>
@@ -93,12 +97,8 @@ namespace QWPlatform.OraDataAccess.Provider
         public static object ExecuteScalar(string connectionString, CommandType commandType, string commandText, params OracleParameter[] commandParameters)
         {
             using (OracleConnection connection = new OracleConnection(connectionString))
-            using (OracleCommand command = new OracleCommand())
             {
-                PrepareCommand(command, connection, null, commandType, commandText, commandParameters);
-                object result = command.ExecuteScalar();
-                command.Parameters.Clear();
-                return result;
+                return Execute(connection, null, commandType, commandText, commandParameters, c => c.ExecuteScalar());
             }
         }
 
@@ -108,16 +108,16 @@ namespace QWPlatform.OraDataAccess.Provider
         public static DataSet ExecuteDataset(string connectionString, CommandType commandType, string commandText, params OracleParameter[] commandParameters)
         {
             using (OracleConnection connection = new OracleConnection(connectionString))
-            using (OracleCommand command = new OracleCommand())
             {
-                PrepareCommand(command, connection, null, commandType, commandText, commandParameters);
-                DataSet ds = new DataSet();
-                using (OracleDataAdapter adapter = new OracleDataAdapter(command))
+                return Execute(connection, null, commandType, commandText, commandParameters, c =>
                 {
-                    adapter.Fill(ds);
-                }
-                command.Parameters.Clear();
-                return ds;
+                    DataSet ds = new DataSet();
+                    using (OracleDataAdapter adapter = new OracleDataAdapter(c))
+                    {
+                        adapter.Fill(ds);
+                    }
+                    return ds;
+                });
             }
         }
 
@@ -129,11 +129,7 @@ namespace QWPlatform.OraDataAccess.Provider
             OracleConnection connection = new OracleConnection(connectionString);
             try
             {
-                OracleCommand command = new OracleCommand();
-                PrepareCommand(command, connection, null, commandType, commandText, commandParameters);
-                OracleDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
-                command.Parameters.Clear();
-                return reader;
+                return Execute(connection, null, commandType, commandText, commandParameters, c => c.ExecuteReader(CommandBehavior.CloseConnection));
             }
             catch
             {
@@ -154,7 +150,7 @@ namespace QWPlatform.OraDataAccess.Provider
             OracleConnection connection = transaction == null ? new OracleConnection(connectionString) : transaction.Connection;
             try
             {
-                return ExecuteNonQuery(connection, transaction, CommandType.StoredProcedure, procName, parameters.ToArray());
+                return Execute(connection, transaction, CommandType.StoredProcedure, procName, parameters.ToArray(), c => c.ExecuteNonQuery());
             }
             finally
             {
@@ -173,7 +169,7 @@ namespace QWPlatform.OraDataAccess.Provider
             OracleConnection connection = transaction == null ? new OracleConnection(connectionString) : transaction.Connection;
             try
             {
-                ExecuteNonQuery(connection, transaction, CommandType.StoredProcedure, procName, parameters.ToArray());
+                Execute(connection, transaction, CommandType.StoredProcedure, procName, parameters.ToArray(), c => c.ExecuteNonQuery());
                 return connection;
             }
             catch
