@@ -422,8 +422,6 @@ namespace QWPlatform.OraDataAccess.Builders
                 {
                     columnName = tableName + ".* ";
                 }
-                columnName = " /*+ first_rows +*/ ROWNUM AS rowno," + columnName;
-
                 endRow = startPage * pageSize;
                 startRow = (startPage - 1) * pageSize;
                 hasPage = true;
@@ -449,13 +447,11 @@ namespace QWPlatform.OraDataAccess.Builders
                 if (hasPage)
                 {
                     totalsql += sql;
-                    sql += string.Format(" AND ROWNUM <={0}", endRow);
                 }
             }
             else if (hasPage)
             {
                 totalsql += sql;
-                sql += string.Format(" WHERE ROWNUM <={0}", endRow);
             }
             if (!string.IsNullOrEmpty(queryGroup))
             {
@@ -469,6 +465,8 @@ namespace QWPlatform.OraDataAccess.Builders
 
             if (hasPage)
             {
+                //排序之后再取行号与行数限制
+                sql = string.Format("SELECT /*+ first_rows +*/ ROWNUM AS rowno, Tab.* FROM ({0}) Tab WHERE ROWNUM <={1}", sql, endRow);
                 sql = string.Format(SELECT_TEXT_PAGE, sql, startRow);
                 totalsql = string.Format(PAGESQLTOTAL, totalsql);
             }

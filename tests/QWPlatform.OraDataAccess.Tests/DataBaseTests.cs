@@ -62,13 +62,16 @@ namespace QWPlatform.OraDataAccess.Tests
             Func<OracleParameter[], string[]> describe = ps => ps.Select(p => p.ParameterName + " " + p.Direction + " " + p.OracleDbType).ToArray();
 
             var looked = new DataBaseBuilder(conStr).GetProcedureParameter("p_params").Cast<OracleParameter>().ToArray();
-            Assert.Equal(new[] { "P_IN Input Decimal", "P_NAME Input Varchar2", "P_DAY Output Date", "P_CUR Output RefCursor" }, describe(looked));
+            Assert.Equal(expected, describe(looked));
 
             OracleParameter[] derived = OracleProviderParameterCache.GetSpParameterSet(conStr, "P_PARAMS", true);
             Assert.Equal(expected, describe(derived));
             OracleParameter[] again = OracleProviderParameterCache.GetSpParameterSet(conStr, "P_PARAMS", true);
             Assert.Equal(expected, describe(again));
             Assert.NotSame(derived[0], again[0]);
+            Assert.Equal(expected, describe(OracleProviderParameterCache.GetSpParameterSet(conStr, "P_PARAMS", false)));
+            TestDb.Sql("CREATE OR REPLACE PROCEDURE P_NO_ARGS() LANGUAGE plpgsql AS $$ BEGIN END $$");
+            Assert.Empty(OracleProviderParameterCache.GetSpParameterSet(conStr, "P_NO_ARGS", false));
 
             OracleProviderParameterCache.CacheParameterSet(conStr, "P_CACHED", derived);
             Assert.Equal(expected, describe(OracleProviderParameterCache.GetCachedParameterSet(conStr, "P_CACHED")));

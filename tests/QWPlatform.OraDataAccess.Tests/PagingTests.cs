@@ -27,6 +27,11 @@ namespace QWPlatform.OraDataAccess.Tests
             page = new SelectBuilder(conStr).From(table).Columns("ID", "NAME").OrderBy("ID").Paging(3, 10).Select(out total);
             Assert.Equal(Enumerable.Range(21, 5), Ids(page));
 
+            page = new SelectBuilder(conStr).From(table).Columns("ID").Where("ID > :low").Parameters("low", 20).OrWhere("ID", 3)
+                .OrderBy("AMOUNT DESC").Paging(2, 4).Select(out total);
+            Assert.Equal(6, total);
+            Assert.Equal(new[] { 21, 3 }, Ids(page));
+
             using (IDataReader reader = new SelectBuilder(conStr).From(table).Columns("ID").OrderBy("ID").Paging(2, 10).DataReader())
             {
                 DataTable read = new DataTable();

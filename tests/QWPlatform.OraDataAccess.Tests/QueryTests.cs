@@ -51,7 +51,9 @@ namespace QWPlatform.OraDataAccess.Tests
             Assert.Equal(2, dt.Rows.Count);
             Assert.Equal(4.5m, new SqlBuilder(conStr).SqlText("SELECT AMOUNT FROM " + t + " WHERE ID = :id").Parameters("id", 3).Select<decimal>());
             Assert.True(new SqlBuilder(conStr).SqlText("SELECT 1 FROM " + t + " WHERE ID = 3").Exists());
-            Assert.False(new SqlBuilder(conStr).SqlText("SELECT 1 FROM " + t + " WHERE ID = 9").Exists());
+            string onePool = conStr + ";Maximum Pool Size=1;Timeout=3";
+            Assert.False(new SqlBuilder(onePool).SqlText("SELECT 1 FROM " + t + " WHERE ID = 9").Exists());
+            Assert.False(new SqlBuilder(onePool).SqlText("SELECT 1 FROM " + t + " WHERE ID = 9").Exists());
             using (IDataReader reader = new SqlBuilder(conStr).SqlText("SELECT ID FROM " + t + " ORDER BY ID DESC").DataReader())
             {
                 Assert.True(reader.Read());

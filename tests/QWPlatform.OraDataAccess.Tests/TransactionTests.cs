@@ -22,8 +22,13 @@ namespace QWPlatform.OraDataAccess.Tests
             Insert(t, 1, trans);
             new UpdateBuilder(conStr).Update(t).Column("NAME", "改").Where("ID", 1).Execute(trans);
             Assert.Equal(0, TestDb.Count(t));
+            int total;
+            var sql = new SqlBuilder(conStr);
+            sql.SqlText("INSERT INTO " + t + "(ID) VALUES(3)").Execute(trans);
+            sql.SqlText("SELECT ID FROM " + t).Paging(1, 5).Select(out total);
             trans.CommitTrans();
             Assert.Equal(1, TestDb.Count(t, "NAME = '改'"));
+            Assert.Equal(1, TestDb.Count(t, "ID = 3"));
 
             trans = new Transaction(conStr).BeginTrans();
             new DeleteBuilder(conStr).Delete(t).Where("ID", 1).Execute(trans);

@@ -268,11 +268,13 @@ namespace QWPlatform.OraDataAccess.Builders
 
             try
             {
-                OracleDataReader reader = OracleHelper.ExecuteReader(oracelProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers);
-                if (reader != null && reader.Read())
+                using (OracleDataReader reader = OracleHelper.ExecuteReader(oracelProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers))
                 {
-                    reader.Close();
-                    return true;
+                    if (reader != null && reader.Read())
+                    {
+                        reader.Close();
+                        return true;
+                    }
                 }
 
                 return false;
@@ -342,6 +344,7 @@ namespace QWPlatform.OraDataAccess.Builders
             this.startPage = 0;
             this.pageSize = 0;
             this.UseTotalPageCount = false;
+            this.oraclelTrans = null;
         }
 
         #endregion

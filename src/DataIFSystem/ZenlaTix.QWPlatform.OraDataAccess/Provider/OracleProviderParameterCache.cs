@@ -57,7 +57,7 @@ namespace QWPlatform.OraDataAccess.Provider
             OracleCommandBuilder.DeriveParameters(cmd);
             connection.Close();
 
-            if (!includeReturnValueParameter)
+            if (!includeReturnValueParameter && cmd.Parameters.Count > 0 && cmd.Parameters[0].Direction == ParameterDirection.ReturnValue)
             {
                 cmd.Parameters.RemoveAt(0);
             }
@@ -195,7 +195,7 @@ namespace QWPlatform.OraDataAccess.Provider
 
                         OracleParameter para = new OracleParameter();
                         para.ParameterName = name;
-                        para.Direction = intOut == "IN" ? ParameterDirection.Input : ParameterDirection.Output;
+                        para.Direction = intOut == "IN" ? ParameterDirection.Input : intOut == "OUT" ? ParameterDirection.Output : ParameterDirection.InputOutput;
                         para.OracleDbType = OracleHelper.GetOraDBType(type);
                         parameters.Add(para);
                     }
