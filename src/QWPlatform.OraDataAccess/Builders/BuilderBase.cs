@@ -274,10 +274,10 @@ namespace QWPlatform.OraDataAccess.Builders
 
         protected void TransCommit()
         {
-            if (null != oraclelTrans)
+            if (null != oracleTrans)
             {
-                oraclelTrans.Commit();
-                this.oraclelTrans.Connection.Close();
+                oracleTrans.Commit();
+                this.oracleTrans.Connection.Close();
             }
         }
 
@@ -285,11 +285,11 @@ namespace QWPlatform.OraDataAccess.Builders
         /// <summary>
         /// 执行查询相关数据
         /// </summary>
-        protected int SelectScalr(string sql, OracleParameter[] parameters)
+        protected int SelectScalar(string sql, OracleParameter[] parameters)
         {
             try
             {
-                var ret = OracleHelper.ExecuteScalar(oracelProvider.DBConnectionString, CommandType.Text, sql, parameters);
+                var ret = OracleHelper.ExecuteScalar(oracleProvider.DBConnectionString, CommandType.Text, sql, parameters);
 
                 if (ret != null && ret != DBNull.Value)
                 {
@@ -319,19 +319,19 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public void Dispose()
         {
-            if (null != oraclelTrans)
+            if (null != oracleTrans)
             {
-                if (oraclelTrans.Connection.State == System.Data.ConnectionState.Open)
+                if (oracleTrans.Connection.State == System.Data.ConnectionState.Open)
                 {
-                    oraclelTrans.Connection.Close();
-                    oraclelTrans.Connection.Dispose();
+                    oracleTrans.Connection.Close();
+                    oracleTrans.Connection.Dispose();
                 }
             }
         }
 
-        protected OracleTransaction oraclelTrans;
+        protected OracleTransaction oracleTrans;
 
-        protected QWPlatform.OraDataAccess.Provider.OracleProvider oracelProvider;
+        protected QWPlatform.OraDataAccess.Provider.OracleProvider oracleProvider;
 
         protected int _page_total = 0;
     }

@@ -52,8 +52,8 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public DataBaseBuilder(string conStr)
         {
-            oracelProvider = new OracleProvider();
-            oracelProvider.DBConnectionString = conStr;
+            oracleProvider = new OracleProvider();
+            oracleProvider.DBConnectionString = conStr;
 
             if (utilsBuider == null)
             {
@@ -77,7 +77,7 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public bool OpenDataBase()
         {
-            return OracleHelper.OpenDatabase(this.oracelProvider.DBConnectionString);
+            return OracleHelper.OpenDatabase(this.oracleProvider.DBConnectionString);
         }
 
         private string sqlText = "Select OBJECT_Name as 表名, CREATED as 创建日期, LAST_DDL_TIME as 上次修改日期 From All_Objects o " +
@@ -118,7 +118,7 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             try
             {
-                return OracleHelper.ExecuteScalar(oracelProvider.DBConnectionString, CommandType.Text, sql, parameters);
+                return OracleHelper.ExecuteScalar(oracleProvider.DBConnectionString, CommandType.Text, sql, parameters);
             }
             catch (Exception exp)
             {
@@ -167,9 +167,9 @@ namespace QWPlatform.OraDataAccess.Builders
                     _autoCheckListener.Change(60000, 60000);
                 }
 
-                string key = oracelProvider.DBConnectionString + "|" + regTabName;
+                string key = oracleProvider.DBConnectionString + "|" + regTabName;
 
-                int queryid = OracleHelper.RegisterDependencyTable(oracelProvider.DBConnectionString, regTabName, false);
+                int queryid = OracleHelper.RegisterDependencyTable(oracleProvider.DBConnectionString, regTabName, false);
                 if (!queryids.ContainsKey(key) && queryid > 0)
                 {
                     queryids.Add(key, queryid);
@@ -202,13 +202,13 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public bool UnRegisterDependencyTable(string regTabName)
         {
-            string key = oracelProvider.DBConnectionString + "|" + regTabName;
+            string key = oracleProvider.DBConnectionString + "|" + regTabName;
             if (queryids.ContainsKey(key))
             {
                 queryids.Remove(key);
             }
 
-            return OracleHelper.UnRegisterDependencyTable(oracelProvider.DBConnectionString, regTabName);
+            return OracleHelper.UnRegisterDependencyTable(oracleProvider.DBConnectionString, regTabName);
         }
 
         private void TimeCallBack_CheckListener()
@@ -266,20 +266,20 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public DataTable GetALLTables()
         {
-            DataSet ds = OracleHelper.ExecuteDataset(oracelProvider.DBConnectionString, CommandType.Text, string.Format(sqlText, "TABLE"));
+            DataSet ds = OracleHelper.ExecuteDataset(oracleProvider.DBConnectionString, CommandType.Text, string.Format(sqlText, "TABLE"));
             return ds.Tables.Count > 0 ? ds.Tables[0] : null;
         }
 
         public DataTable GetAllViews()
         {
-            DataSet ds = OracleHelper.ExecuteDataset(oracelProvider.DBConnectionString, CommandType.Text, string.Format(sqlText, "VIEW"));
+            DataSet ds = OracleHelper.ExecuteDataset(oracleProvider.DBConnectionString, CommandType.Text, string.Format(sqlText, "VIEW"));
             return ds.Tables.Count > 0 ? ds.Tables[0] : null;
         }
 
 
         public DataTable GetAllProcs()
         {
-            DataSet ds = OracleHelper.ExecuteDataset(oracelProvider.DBConnectionString, CommandType.Text, string.Format(sqlText, "PROCEDURE"));
+            DataSet ds = OracleHelper.ExecuteDataset(oracleProvider.DBConnectionString, CommandType.Text, string.Format(sqlText, "PROCEDURE"));
 
             return ds.Tables.Count > 0 ? ds.Tables[0] : null;
         }
@@ -289,7 +289,7 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             var list=new List<string>();
             string sql = @"select Object_Name||'.'||procedure_name as 名称 from User_Procedures where procedure_name is not null and object_type = 'PACKAGE' ";
-            DataSet ds = OracleHelper.ExecuteDataset(oracelProvider.DBConnectionString, CommandType.Text, sql);
+            DataSet ds = OracleHelper.ExecuteDataset(oracleProvider.DBConnectionString, CommandType.Text, sql);
 
             if (ds != null && ds.Tables.Count > 0)
             {
@@ -308,7 +308,7 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public DataTable GetPackages()
         {
-            DataSet ds = OracleHelper.ExecuteDataset(oracelProvider.DBConnectionString, CommandType.Text, string.Format(sqlText, "PACKAGE"));
+            DataSet ds = OracleHelper.ExecuteDataset(oracleProvider.DBConnectionString, CommandType.Text, string.Format(sqlText, "PACKAGE"));
             return ds.Tables.Count > 0 ? ds.Tables[0] : null;
         }
 
@@ -325,7 +325,7 @@ namespace QWPlatform.OraDataAccess.Builders
 
             try
             {
-                DataSet ds = OracleHelper.ExecuteDataset(oracelProvider.DBConnectionString, CommandType.Text, sql, conn_parmers);
+                DataSet ds = OracleHelper.ExecuteDataset(oracleProvider.DBConnectionString, CommandType.Text, sql, conn_parmers);
                 return ds.Tables.Count > 0 ? ds.Tables[0] : null;
             }
             catch (Exception exp)
@@ -351,7 +351,7 @@ namespace QWPlatform.OraDataAccess.Builders
         //获取存储过程参数
         public IDataParameter[] GetProcedureParameter(string spName)
         {            
-            return OracleProviderParameterCache.GetSpParameterSet(oracelProvider.DBConnectionString, spName);
+            return OracleProviderParameterCache.GetSpParameterSet(oracleProvider.DBConnectionString, spName);
         }
         #endregion
     }

@@ -20,8 +20,8 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public DeleteBuilder(string conStr)
         {
-            oracelProvider = new OracleProvider();
-            oracelProvider.DBConnectionString = conStr;
+            oracleProvider = new OracleProvider();
+            oracleProvider.DBConnectionString = conStr;
         }
 
         public IDeleteBulider Delete(string table)
@@ -51,13 +51,13 @@ namespace QWPlatform.OraDataAccess.Builders
                 if (trans == null)
                 {
                     return
-                        Provider.OracleHelper.ExecuteNonQuery(oracelProvider.DBConnectionString, CommandType.Text, strSql, parameters);
+                        Provider.OracleHelper.ExecuteNonQuery(oracleProvider.DBConnectionString, CommandType.Text, strSql, parameters);
                 }
-                oraclelTrans = trans.TransObject as OracleTransaction;
-                if (oraclelTrans == null)
+                oracleTrans = trans.TransObject as OracleTransaction;
+                if (oracleTrans == null)
                     throw new Exception("转换oracle事务错误");
                 var result = 
-                    Provider.OracleHelper.ExecuteNonQuery(oraclelTrans, CommandType.Text, strSql, parameters);
+                    Provider.OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, strSql, parameters);
                 return result;
             }
             catch (Exception ex)

@@ -26,8 +26,8 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public InsertBuilder(string conStr)
         {
-            oracelProvider = new OracleProvider();
-            oracelProvider.DBConnectionString = conStr;
+            oracleProvider = new OracleProvider();
+            oracleProvider.DBConnectionString = conStr;
         }
 
         public IInsertBuilder Insert(string table)
@@ -118,12 +118,12 @@ namespace QWPlatform.OraDataAccess.Builders
             {
                 if (trans == null)
                 {
-                    return Provider.OracleHelper.ExecuteNonQuery(oracelProvider.DBConnectionString, CommandType.Text, strSql, parameters);
+                    return Provider.OracleHelper.ExecuteNonQuery(oracleProvider.DBConnectionString, CommandType.Text, strSql, parameters);
                 }
-                oraclelTrans = trans.TransObject as OracleTransaction;
-                if (oraclelTrans == null)
+                oracleTrans = trans.TransObject as OracleTransaction;
+                if (oracleTrans == null)
                     throw new Exception("转换oracle事务错误");
-                var result = Provider.OracleHelper.ExecuteNonQuery(oraclelTrans, CommandType.Text, strSql, parameters);
+                var result = Provider.OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, strSql, parameters);
                 return result;
             }
             catch (Exception ex)
@@ -155,7 +155,7 @@ namespace QWPlatform.OraDataAccess.Builders
         /// <returns></returns>
         public int BulkToDB(DataTable dt, string targetTable, List<DataCopyAttribute> attr)
         {
-            return OracleHelper.BatchInsert(oracelProvider.DBConnectionString, dt, targetTable, attr);
+            return OracleHelper.BatchInsert(oracleProvider.DBConnectionString, dt, targetTable, attr);
         }
 
         public void Dispose()

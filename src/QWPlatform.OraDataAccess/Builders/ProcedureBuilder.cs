@@ -29,8 +29,8 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public ProcedureBuilder(string conStr)
         {
-            oracelProvider = new OracleProvider();
-            oracelProvider.DBConnectionString = conStr;
+            oracleProvider = new OracleProvider();
+            oracleProvider.DBConnectionString = conStr;
         }
         #endregion
 
@@ -183,9 +183,9 @@ namespace QWPlatform.OraDataAccess.Builders
             {
                 int result = 0;
                 if (trans == null)
-                    result = OracleHelper.ExecuteProc(oracelProvider.DBConnectionString, _storeName, _paramters);
+                    result = OracleHelper.ExecuteProc(oracleProvider.DBConnectionString, _storeName, _paramters);
                 else
-                    result = OracleHelper.ExecuteProc(oracelProvider.DBConnectionString, _storeName, _paramters, trans.TransObject as OracleTransaction);
+                    result = OracleHelper.ExecuteProc(oracleProvider.DBConnectionString, _storeName, _paramters, trans.TransObject as OracleTransaction);
                 return result;
             }
             catch (Exception ex)
@@ -203,10 +203,10 @@ namespace QWPlatform.OraDataAccess.Builders
             try
             {
                 if (trans == null)
-                    dbConnection = OracleHelper.ExecuteProcRefCursor(oracelProvider.DBConnectionString, _storeName, _paramters);
+                    dbConnection = OracleHelper.ExecuteProcRefCursor(oracleProvider.DBConnectionString, _storeName, _paramters);
                 else
                     dbConnection = OracleHelper.ExecuteProcRefCursor(
-                        oracelProvider.DBConnectionString, _storeName, _paramters, trans.TransObject as OracleTransaction);
+                        oracleProvider.DBConnectionString, _storeName, _paramters, trans.TransObject as OracleTransaction);
                 return dbConnection;
             }
             catch (Exception ex)

@@ -25,8 +25,8 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public SelectBuilder(object conStr)
         {
-            oracelProvider = new OracleProvider();
-            oracelProvider.DBConnectionString = conStr.ToString();
+            oracleProvider = new OracleProvider();
+            oracleProvider.DBConnectionString = conStr.ToString();
         }
 
         #region ISelectBuilder 成员
@@ -230,7 +230,7 @@ namespace QWPlatform.OraDataAccess.Builders
                 //增加使用分页SQL取总页数
                 if (UseTotalPageCount)
                 {
-                    _page_total = SelectScalr(totalSql, paras);
+                    _page_total = SelectScalar(totalSql, paras);
                 }
             }
             return QueryTable(sql, paras);
@@ -308,7 +308,7 @@ namespace QWPlatform.OraDataAccess.Builders
                 //增加使用分页SQL取总页数
                 if (UseTotalPageCount)
                 {
-                    _page_total = SelectScalr(totalsql, paras);
+                    _page_total = SelectScalar(totalsql, paras);
                 }
             }
             return DataReadQuery(sql, paras);
@@ -350,7 +350,7 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             try
             {
-                DataSet ds = OracleHelper.ExecuteDataset(oracelProvider.DBConnectionString, CommandType.Text, sql, parameters);
+                DataSet ds = OracleHelper.ExecuteDataset(oracleProvider.DBConnectionString, CommandType.Text, sql, parameters);
                 if (ds != null && ds.Tables.Count > 0)
                 {
                     return ds.Tables[0];
@@ -376,7 +376,7 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             try
             {
-                return OracleHelper.ExecuteScalar(oracelProvider.DBConnectionString, CommandType.Text, sql, parameters);
+                return OracleHelper.ExecuteScalar(oracleProvider.DBConnectionString, CommandType.Text, sql, parameters);
             }
             catch (Exception ex)
             {
@@ -481,7 +481,7 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             try
             {
-                var reader = OracleHelper.ExecuteReader(oracelProvider.DBConnectionString, CommandType.Text, sql, parameters);
+                var reader = OracleHelper.ExecuteReader(oracleProvider.DBConnectionString, CommandType.Text, sql, parameters);
                 return reader;
             }
             catch (Exception ex)

@@ -32,8 +32,8 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public SqlBuilder(string conStr)
         {
-            oracelProvider = new OracleProvider();
-            oracelProvider.DBConnectionString = conStr;
+            oracleProvider = new OracleProvider();
+            oracleProvider.DBConnectionString = conStr;
         }
 
         #region Sql构造器
@@ -165,7 +165,7 @@ namespace QWPlatform.OraDataAccess.Builders
             {
                 if (!string.IsNullOrEmpty(totalSql) && UseTotalPageCount)
                 {
-                    this._page_total = SelectScalr(totalSql, conn_parmers);
+                    this._page_total = SelectScalar(totalSql, conn_parmers);
                 }
 
                 return QueryTable(exficsql, conn_parmers);
@@ -193,7 +193,7 @@ namespace QWPlatform.OraDataAccess.Builders
 
             try
             {
-                object obj = OracleHelper.ExecuteScalar(oracelProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers);
+                object obj = OracleHelper.ExecuteScalar(oracleProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers);
                 if (obj != null && !(obj is DBNull))
                 {
                     Type valueObj = obj.GetType();
@@ -237,16 +237,16 @@ namespace QWPlatform.OraDataAccess.Builders
 
                 if (trans == null)
                 {
-                    result = OracleHelper.ExecuteNonQuery(oracelProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers);
+                    result = OracleHelper.ExecuteNonQuery(oracleProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers);
                 }
                 else//外部事务
                 {
-                    oraclelTrans = trans.TransObject as OracleTransaction;
-                    if (oraclelTrans == null)
+                    oracleTrans = trans.TransObject as OracleTransaction;
+                    if (oracleTrans == null)
                     {
                         throw new Exception("oracle事务为空错误");
                     }
-                    result = OracleHelper.ExecuteNonQuery(oraclelTrans, CommandType.Text, sqlText, conn_parmers);
+                    result = OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, sqlText, conn_parmers);
                 }
                 return result;
             }
@@ -268,7 +268,7 @@ namespace QWPlatform.OraDataAccess.Builders
 
             try
             {
-                using (OracleDataReader reader = OracleHelper.ExecuteReader(oracelProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers))
+                using (OracleDataReader reader = OracleHelper.ExecuteReader(oracleProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers))
                 {
                     if (reader != null && reader.Read())
                     {
@@ -319,9 +319,9 @@ namespace QWPlatform.OraDataAccess.Builders
             {
                 if (!string.IsNullOrEmpty(totalSql) && UseTotalPageCount)
                 {
-                    this._page_total = SelectScalr(totalSql, conn_parmers);
+                    this._page_total = SelectScalar(totalSql, conn_parmers);
                 }
-                return OracleHelper.ExecuteReader(oracelProvider.DBConnectionString, CommandType.Text, exficsql, conn_parmers);
+                return OracleHelper.ExecuteReader(oracleProvider.DBConnectionString, CommandType.Text, exficsql, conn_parmers);
             }
             catch (Exception exp)
             {
@@ -344,7 +344,7 @@ namespace QWPlatform.OraDataAccess.Builders
             this.startPage = 0;
             this.pageSize = 0;
             this.UseTotalPageCount = false;
-            this.oraclelTrans = null;
+            this.oracleTrans = null;
         }
 
         #endregion
@@ -390,7 +390,7 @@ namespace QWPlatform.OraDataAccess.Builders
 
         private DataTable QueryTable(string sql, OracleParameter[] parameters)
         {
-            DataSet ds = OracleHelper.ExecuteDataset(oracelProvider.DBConnectionString, CommandType.Text, sql, parameters);
+            DataSet ds = OracleHelper.ExecuteDataset(oracleProvider.DBConnectionString, CommandType.Text, sql, parameters);
             if (ds != null && ds.Tables.Count > 0)
             {
                 return ds.Tables[0];

@@ -21,8 +21,8 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public UpdateBuilder(string conStr)
         {
-            oracelProvider = new OracleProvider();
-            oracelProvider.DBConnectionString = conStr;
+            oracleProvider = new OracleProvider();
+            oracleProvider.DBConnectionString = conStr;
         }
 
         #region Update更新器
@@ -73,16 +73,16 @@ namespace QWPlatform.OraDataAccess.Builders
                 int result = 0;
                 if (trans == null)
                 {
-                    result = OracleHelper.ExecuteNonQuery(oracelProvider.DBConnectionString, CommandType.Text, exeSql, conn_parmers);
+                    result = OracleHelper.ExecuteNonQuery(oracleProvider.DBConnectionString, CommandType.Text, exeSql, conn_parmers);
                 }
                 else//外部事务
                 {
-                    oraclelTrans = trans.TransObject as OracleTransaction;
-                    if (oraclelTrans == null)
+                    oracleTrans = trans.TransObject as OracleTransaction;
+                    if (oracleTrans == null)
                     {
                         throw new Exception("转换oracle事务错误");
                     }
-                    result = OracleHelper.ExecuteNonQuery(oraclelTrans, CommandType.Text, exeSql, conn_parmers);
+                    result = OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, exeSql, conn_parmers);
                 }
                 return result;
             }
