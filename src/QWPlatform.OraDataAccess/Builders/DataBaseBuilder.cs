@@ -23,11 +23,11 @@ namespace QWPlatform.OraDataAccess.Builders
     {
         public DataBaseBuilder() 
         {
-            if (utilsBuider == null)
+            if (utilsBuilder == null)
             {
                 SetDBTimeToApp();
             }
-            utilsBuider = this;
+            utilsBuilder = this;
         }
 
         static DataBaseBuilder()
@@ -37,14 +37,14 @@ namespace QWPlatform.OraDataAccess.Builders
                 while (true)
                 {
                     Thread.Sleep(new TimeSpan(0, 0, 1));
-                    lock (locker1)
+                    lock (locker)
                     {
                         _dbtime = _dbtime.AddSeconds(1);
                     }
                     
-                    if (_dbtime.Second == 0 && utilsBuider != null)
+                    if (_dbtime.Second == 0 && utilsBuilder != null)
                     {
-                        utilsBuider.SetDBTimeToApp();
+                        utilsBuilder.SetDBTimeToApp();
                     }                    
                 }
             });          
@@ -55,24 +55,24 @@ namespace QWPlatform.OraDataAccess.Builders
             oracleProvider = new OracleProvider();
             oracleProvider.DBConnectionString = conStr;
 
-            if (utilsBuider == null)
+            if (utilsBuilder == null)
             {
                 SetDBTimeToApp();
             }
 
-            utilsBuider = this;
+            utilsBuilder = this;
         }
         
         ///<summary>
         ///表数据更新时执行的事件
         ///DependencyEventArgs, Rowid,Infotype=([Insert][Update][Delete][Truncate]),SourceType.ToString(),
         ///</summary>
-        private static event OnTableChangeEventHandler DoTableChanage;
+        private static event OnTableChangeEventHandler DoTableChange;
 
         event OnTableChangeEventHandler IDataBaseBuilder.OnTableChangeEvent
         {
-            add { DoTableChanage += value;}
-            remove { DoTableChanage -= value; }
+            add { DoTableChange += value;}
+            remove { DoTableChange -= value; }
         }
 
         public bool OpenDataBase()
@@ -84,7 +84,7 @@ namespace QWPlatform.OraDataAccess.Builders
             " Where o.Owner In (Select User From Dual) And o.Object_Type In ('{0}') Order By o.Object_Name";
 
 
-        private static readonly object locker1 = new object();
+        private static readonly object locker = new object();
 
         public DateTime GetDateTime
         {
@@ -101,7 +101,7 @@ namespace QWPlatform.OraDataAccess.Builders
                 object obj = ExecuteScalar("select sysdate from dual", null);
                 if (obj != null && !(obj is DBNull))
                 {
-                    lock (locker1)
+                    lock (locker)
                     {
                         _dbtime = (DateTime)obj;
                     }
@@ -138,7 +138,7 @@ namespace QWPlatform.OraDataAccess.Builders
         private static DateTime _dbtime = DateTime.MinValue;
         //是否注册了事件
         private static bool IsRegEvent = false;
-        private static DataBaseBuilder utilsBuider = null;
+        private static DataBaseBuilder utilsBuilder = null;
 
         public bool RegisterDependencyTable(string regTabName)
         {
@@ -147,7 +147,7 @@ namespace QWPlatform.OraDataAccess.Builders
                 if (!IsRegEvent)
                 {
                     IsRegEvent = true;
-                    OracleHelper.OnTableChanage += new EventHandler(OracleHelper_OnTableChanage);
+                    OracleHelper.OnTableChange += new EventHandler(OracleHelper_OnTableChange);
                     _autoCheckListener = new System.Threading.Timer((obj) =>
                     {
                         _autoCheckListener.Change(int.MaxValue, int.MaxValue);
@@ -186,7 +186,7 @@ namespace QWPlatform.OraDataAccess.Builders
 
         }
 
-        private void OracleHelper_OnTableChanage(object sender, EventArgs e)
+        private void OracleHelper_OnTableChange(object sender, EventArgs e)
         {
             OracleNotificationEventArgs oneArg = e as OracleNotificationEventArgs;
             if (oneArg != null)
@@ -195,8 +195,8 @@ namespace QWPlatform.OraDataAccess.Builders
                 string resName = dt.GetValueByName<string>("ResourceName");
                 string rowid = dt.GetValueByName<string>("Rowid");
                 DependencyEventArgs arg = new DependencyEventArgs(resName, rowid, oneArg.Info, ((OracleDependency)sender).DataSource);
-                if (DoTableChanage != null) DoTableChanage(sender, arg);
-                Logger.Instance.Info(string.Format("表数据变更:{0},事件注册:{1},类型：{2}", resName, DoTableChanage != null, arg.DoType.ToString()));
+                if (DoTableChange != null) DoTableChange(sender, arg);
+                Logger.Instance.Info(string.Format("表数据变更:{0},事件注册:{1},类型：{2}", resName, DoTableChange != null, arg.DoType.ToString()));
             }
         }
 
@@ -213,7 +213,7 @@ namespace QWPlatform.OraDataAccess.Builders
 
         private void TimeCallBack_CheckListener()
         {
-            lock (locker1)
+            lock (locker)
             {
                 if (queryids.Count > 0)
                 {

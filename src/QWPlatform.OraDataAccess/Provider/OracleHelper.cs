@@ -17,7 +17,7 @@ namespace QWPlatform.OraDataAccess.Provider
         /// <summary>
         /// 表数据变更事件(sender为OracleDependency,参数为OracleNotificationEventArgs)
         /// </summary>
-        public static event EventHandler OnTableChanage;
+        public static event EventHandler OnTableChange;
 
         /// <summary>
         /// 已注册的监听:连接字符串|表名 → OracleDependency
@@ -302,7 +302,7 @@ namespace QWPlatform.OraDataAccess.Provider
                     OracleDependency dependency = new OracleDependency(command);
                     dependency.OnChange += (sender, e) =>
                     {
-                        OnTableChanage?.Invoke(sender, e);
+                        OnTableChange?.Invoke(sender, e);
                     };
                     command.ExecuteNonQuery();
                     dependencies[key] = dependency;
