@@ -321,11 +321,11 @@ namespace QWPlatform.OraDataAccess.Builders
                 " AND t.Table_Name = :tabName " +
                 " ORDER BY t.Column_Id";
 
-            OracleParameter[] conn_parmers = new OracleParameter[] { new OracleParameter(":tabName", tabName) };
+            OracleParameter[] paras = new OracleParameter[] { new OracleParameter(":tabName", tabName) };
 
             try
             {
-                DataSet ds = OracleHelper.ExecuteDataset(oracleProvider.DBConnectionString, CommandType.Text, sql, conn_parmers);
+                DataSet ds = OracleHelper.ExecuteDataset(oracleProvider.DBConnectionString, CommandType.Text, sql, paras);
                 return ds.Tables.Count > 0 ? ds.Tables[0] : null;
             }
             catch (Exception exp)

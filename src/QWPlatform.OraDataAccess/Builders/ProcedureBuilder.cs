@@ -23,7 +23,7 @@ namespace QWPlatform.OraDataAccess.Builders
         IDbConnection dbConnection;
 
         string _storeName = string.Empty;
-        List<OracleParameter> _paramters = new List<OracleParameter>();
+        List<OracleParameter> _parameters = new List<OracleParameter>();
 
         public ProcedureBuilder() { }
 
@@ -50,7 +50,7 @@ namespace QWPlatform.OraDataAccess.Builders
         /// <returns></returns>
         public IProcedureBuilder Paramter(string paraName, object value)
         {
-            _paramters.Add(new OracleParameter(paraName, value));
+            _parameters.Add(new OracleParameter(paraName, value));
             return this;
         }
 
@@ -65,7 +65,7 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             OracleParameter para = new OracleParameter(paraName, value);
             para.OracleDbType = ConvertToOracleDBType(dbtype, value);
-            _paramters.Add(para);
+            _parameters.Add(para);
             return this;
         }
 
@@ -80,7 +80,7 @@ namespace QWPlatform.OraDataAccess.Builders
             {
                 OracleParameter ora_para = new OracleParameter(para.ParameterName, para.Value);
                 ora_para.OracleDbType = ConvertToOracleDBType(para.DbType, para.Value);
-                _paramters.Add(ora_para);
+                _parameters.Add(ora_para);
             }
             return this;
         }
@@ -98,7 +98,7 @@ namespace QWPlatform.OraDataAccess.Builders
                 {
                     OracleParameter ora_para = new OracleParameter(para.ParameterName, para.Value);
                     ora_para.OracleDbType = ConvertToOracleDBType(para.DbType, para.Value);
-                    _paramters.Add(ora_para);
+                    _parameters.Add(ora_para);
                 }
             }
             return this;
@@ -113,7 +113,7 @@ namespace QWPlatform.OraDataAccess.Builders
         public IProcedureBuilder ParamterOut(string paraName, bool isRefCursor = true)
         {
             OracleParameter outPara = new OracleParameter(paraName, OracleDbType.RefCursor, ParameterDirection.Output);
-            _paramters.Add(outPara);
+            _parameters.Add(outPara);
             return this;
         }
 
@@ -128,7 +128,7 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             var oraDbType = ConvertToOracleDBType(dbType, null);
             OracleParameter outPara = new OracleParameter(paraName, oraDbType, size, null, ParameterDirection.Output);
-            _paramters.Add(outPara);
+            _parameters.Add(outPara);
             return this;
         }
 
@@ -141,7 +141,7 @@ namespace QWPlatform.OraDataAccess.Builders
         public T ParameterValue<T>(string paraName)
         {
             T result;
-            var outPara = _paramters.Find(p => p.ParameterName == paraName);
+            var outPara = _parameters.Find(p => p.ParameterName == paraName);
             if (outPara != null && outPara.Direction == ParameterDirection.Output &&
                 outPara.Value != null && outPara.Value != DBNull.Value)
             {
@@ -183,14 +183,14 @@ namespace QWPlatform.OraDataAccess.Builders
             {
                 int result = 0;
                 if (trans == null)
-                    result = OracleHelper.ExecuteProc(oracleProvider.DBConnectionString, _storeName, _paramters);
+                    result = OracleHelper.ExecuteProc(oracleProvider.DBConnectionString, _storeName, _parameters);
                 else
-                    result = OracleHelper.ExecuteProc(oracleProvider.DBConnectionString, _storeName, _paramters, trans.TransObject as OracleTransaction);
+                    result = OracleHelper.ExecuteProc(oracleProvider.DBConnectionString, _storeName, _parameters, trans.TransObject as OracleTransaction);
                 return result;
             }
             catch (Exception ex)
             {
-                throw new DataAccessException("执行存储过程出现异常", _storeName, ex, string.Empty, _paramters.ToArray());
+                throw new DataAccessException("执行存储过程出现异常", _storeName, ex, string.Empty, _parameters.ToArray());
             }
         }
 
@@ -203,21 +203,21 @@ namespace QWPlatform.OraDataAccess.Builders
             try
             {
                 if (trans == null)
-                    dbConnection = OracleHelper.ExecuteProcRefCursor(oracleProvider.DBConnectionString, _storeName, _paramters);
+                    dbConnection = OracleHelper.ExecuteProcRefCursor(oracleProvider.DBConnectionString, _storeName, _parameters);
                 else
                     dbConnection = OracleHelper.ExecuteProcRefCursor(
-                        oracleProvider.DBConnectionString, _storeName, _paramters, trans.TransObject as OracleTransaction);
+                        oracleProvider.DBConnectionString, _storeName, _parameters, trans.TransObject as OracleTransaction);
                 return dbConnection;
             }
             catch (Exception ex)
             {
-                throw new DataAccessException("执行存储过程出现异常", _storeName, ex, string.Empty, _paramters.ToArray());
+                throw new DataAccessException("执行存储过程出现异常", _storeName, ex, string.Empty, _parameters.ToArray());
             }
         }
 
         public void Dispose()
         {
-            _paramters.Clear();
+            _parameters.Clear();
             _storeName = string.Empty;
         }
         #endregion

@@ -139,40 +139,40 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             int startRow = 0;
             int endRow = 0;
-            bool enablePaggin = false;
+            bool enablePaging = false;
             if (startPage > 0 && pageSize > 0)
             {
                 endRow = startPage * pageSize;
                 startRow = (startPage - 1) * pageSize;
-                enablePaggin = true;
+                enablePaging = true;
             }
 
-            OracleParameter[] conn_parmers = GetSelectParameters();
+            OracleParameter[] paras = GetSelectParameters();
 
-            string exficsql = string.Empty;
+            string exeSql = string.Empty;
             string totalSql = string.Empty;
-            if (enablePaggin)
+            if (enablePaging)
             {
-                exficsql = string.Format(pageSql, _oracleOptimizer, sqlText, endRow, startRow);
+                exeSql = string.Format(pageSql, _oracleOptimizer, sqlText, endRow, startRow);
                 totalSql = string.Format(PAGESQLTOTAL, sqlText);
             }
             else
             {
-                exficsql = sqlText;
+                exeSql = sqlText;
             }
 
             try
             {
                 if (!string.IsNullOrEmpty(totalSql) && UseTotalPageCount)
                 {
-                    this._page_total = SelectScalar(totalSql, conn_parmers);
+                    this._page_total = SelectScalar(totalSql, paras);
                 }
 
-                return QueryTable(exficsql, conn_parmers);
+                return QueryTable(exeSql, paras);
             }
             catch (Exception exp)
             {
-                throw new DataAccessException("执行查询数据异常", exficsql, exp, string.Empty, conn_parmers);
+                throw new DataAccessException("执行查询数据异常", exeSql, exp, string.Empty, paras);
             }
             finally
             {
@@ -187,13 +187,13 @@ namespace QWPlatform.OraDataAccess.Builders
         /// <returns></returns>
         public T Select<T>()
         {
-            OracleParameter[] conn_parmers = GetSelectParameters();
+            OracleParameter[] paras = GetSelectParameters();
 
-            conn_parmers.GetHashCode();
+            paras.GetHashCode();
 
             try
             {
-                object obj = OracleHelper.ExecuteScalar(oracleProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers);
+                object obj = OracleHelper.ExecuteScalar(oracleProvider.DBConnectionString, CommandType.Text, sqlText, paras);
                 if (obj != null && !(obj is DBNull))
                 {
                     Type valueObj = obj.GetType();
@@ -232,12 +232,12 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             try
             {
-                OracleParameter[] conn_parmers = GetSelectParameters();
+                OracleParameter[] paras = GetSelectParameters();
                 int result = 0;
 
                 if (trans == null)
                 {
-                    result = OracleHelper.ExecuteNonQuery(oracleProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers);
+                    result = OracleHelper.ExecuteNonQuery(oracleProvider.DBConnectionString, CommandType.Text, sqlText, paras);
                 }
                 else//外部事务
                 {
@@ -246,7 +246,7 @@ namespace QWPlatform.OraDataAccess.Builders
                     {
                         throw new Exception("oracle事务为空错误");
                     }
-                    result = OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, sqlText, conn_parmers);
+                    result = OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, sqlText, paras);
                 }
                 return result;
             }
@@ -262,13 +262,13 @@ namespace QWPlatform.OraDataAccess.Builders
 
         public bool Exists()
         {
-            OracleParameter[] conn_parmers = GetSelectParameters();
+            OracleParameter[] paras = GetSelectParameters();
 
-            conn_parmers.GetHashCode();
+            paras.GetHashCode();
 
             try
             {
-                using (OracleDataReader reader = OracleHelper.ExecuteReader(oracleProvider.DBConnectionString, CommandType.Text, sqlText, conn_parmers))
+                using (OracleDataReader reader = OracleHelper.ExecuteReader(oracleProvider.DBConnectionString, CommandType.Text, sqlText, paras))
                 {
                     if (reader != null && reader.Read())
                     {
@@ -293,39 +293,39 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             int startRow = 0;
             int endRow = 0;
-            bool enablePaggin = false;
+            bool enablePaging = false;
             if (startPage > 0 && pageSize > 0)
             {
                 endRow = startPage * pageSize;
                 startRow = (startPage - 1) * pageSize;
-                enablePaggin = true;
+                enablePaging = true;
             }
 
-            OracleParameter[] conn_parmers = GetSelectParameters();
+            OracleParameter[] paras = GetSelectParameters();
 
-            string exficsql = string.Empty;
+            string exeSql = string.Empty;
             string totalSql = string.Empty;
-            if (enablePaggin)
+            if (enablePaging)
             {
-                exficsql = string.Format(pageSql, _oracleOptimizer, sqlText, endRow, startRow);
+                exeSql = string.Format(pageSql, _oracleOptimizer, sqlText, endRow, startRow);
                 totalSql = string.Format(PAGESQLTOTAL, sqlText);
             }
             else
             {
-                exficsql = sqlText;
+                exeSql = sqlText;
             }
 
             try
             {
                 if (!string.IsNullOrEmpty(totalSql) && UseTotalPageCount)
                 {
-                    this._page_total = SelectScalar(totalSql, conn_parmers);
+                    this._page_total = SelectScalar(totalSql, paras);
                 }
-                return OracleHelper.ExecuteReader(oracleProvider.DBConnectionString, CommandType.Text, exficsql, conn_parmers);
+                return OracleHelper.ExecuteReader(oracleProvider.DBConnectionString, CommandType.Text, exeSql, paras);
             }
             catch (Exception exp)
             {
-                throw new DataAccessException("执行查询数据异常", exficsql, exp);
+                throw new DataAccessException("执行查询数据异常", exeSql, exp);
             }
             finally
             {
@@ -366,18 +366,18 @@ namespace QWPlatform.OraDataAccess.Builders
             totalSql = string.Empty;
             int startRow = 0;
             int endRow = 0;
-            bool enablePaggin = false;
+            bool enablePaging = false;
             if (startPage > 0 && pageSize > 0)
             {
                 endRow = startPage * pageSize;
                 startRow = (startPage - 1) * pageSize;
-                enablePaggin = true;
+                enablePaging = true;
             }
 
-            OracleParameter[] conn_parmers = GetSelectParameters();
+            OracleParameter[] paras = GetSelectParameters();
 
 
-            if (enablePaggin)
+            if (enablePaging)
             {
                 exeSql = string.Format(pageSql, _oracleOptimizer, sqlText, endRow, startRow);
                 totalSql = string.Format(PAGESQLTOTAL, sqlText);

@@ -60,7 +60,7 @@ namespace QWPlatform.OraDataAccess.Builders
             string whereText = where.Keys.ToList().ToWhereString(columns.Keys.ToList(), " AND ", ":");
             string exeSql = string.Format(UPDATE_TEXT, tableName, setText, whereText);
 
-            OracleParameter[] conn_parmers = GetCUDParameters();
+            OracleParameter[] paras = GetCUDParameters();
 
             if (where.Count == 0)
             {
@@ -73,7 +73,7 @@ namespace QWPlatform.OraDataAccess.Builders
                 int result = 0;
                 if (trans == null)
                 {
-                    result = OracleHelper.ExecuteNonQuery(oracleProvider.DBConnectionString, CommandType.Text, exeSql, conn_parmers);
+                    result = OracleHelper.ExecuteNonQuery(oracleProvider.DBConnectionString, CommandType.Text, exeSql, paras);
                 }
                 else//外部事务
                 {
@@ -82,13 +82,13 @@ namespace QWPlatform.OraDataAccess.Builders
                     {
                         throw new Exception("转换oracle事务错误");
                     }
-                    result = OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, exeSql, conn_parmers);
+                    result = OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, exeSql, paras);
                 }
                 return result;
             }
             catch (Exception exp)
             {
-                throw new DataAccessException("执行更新数据表异常", tableName, exp, exeSql, conn_parmers);
+                throw new DataAccessException("执行更新数据表异常", tableName, exp, exeSql, paras);
             }
             finally
             {

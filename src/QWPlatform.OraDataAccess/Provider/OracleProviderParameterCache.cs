@@ -190,12 +190,12 @@ namespace QWPlatform.OraDataAccess.Provider
                     foreach (DataRow row in dt.Rows)
                     {
                         var name = row.GetValueByName<string>("参数");
-                        var intOut = row.GetValueByName<string>("参数方向");
+                        var inOut = row.GetValueByName<string>("参数方向");
                         var type = row.GetValueByName<string>("参数类型");
 
                         OracleParameter para = new OracleParameter();
                         para.ParameterName = name;
-                        para.Direction = intOut == "IN" ? ParameterDirection.Input : intOut == "OUT" ? ParameterDirection.Output : ParameterDirection.InputOutput;
+                        para.Direction = inOut == "IN" ? ParameterDirection.Input : inOut == "OUT" ? ParameterDirection.Output : ParameterDirection.InputOutput;
                         para.OracleDbType = OracleHelper.GetOraDBType(type);
                         parameters.Add(para);
                     }
