@@ -166,9 +166,9 @@ namespace QWPlatform.OraDataAccess.Builders
 
             if (v.GetType().FullName == typeof(Oracle.DataAccess.Types.OracleDecimal).FullName)
             {
-                decimal dt = 0;
-                decimal.TryParse(v.ToString(), out dt);
-                return dt;
+                decimal number = 0;
+                decimal.TryParse(v.ToString(), out number);
+                return number;
             }
             if (v.GetType().FullName == typeof(Oracle.DataAccess.Types.OracleBinary).FullName)
             {

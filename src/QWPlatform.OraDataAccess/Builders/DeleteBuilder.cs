@@ -56,9 +56,8 @@ namespace QWPlatform.OraDataAccess.Builders
                 oracleTrans = trans.TransObject as OracleTransaction;
                 if (oracleTrans == null)
                     throw new Exception("转换oracle事务错误");
-                var result = 
+                return
                     Provider.OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, strSql, parameters);
-                return result;
             }
             catch (Exception ex)
             {

@@ -123,8 +123,7 @@ namespace QWPlatform.OraDataAccess.Builders
                 oracleTrans = trans.TransObject as OracleTransaction;
                 if (oracleTrans == null)
                     throw new Exception("转换oracle事务错误");
-                var result = Provider.OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, strSql, parameters);
-                return result;
+                return Provider.OracleHelper.ExecuteNonQuery(oracleTrans, CommandType.Text, strSql, parameters);
             }
             catch (Exception ex)
             {

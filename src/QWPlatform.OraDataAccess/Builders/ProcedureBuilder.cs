@@ -19,7 +19,7 @@ namespace QWPlatform.OraDataAccess.Builders
     public class ProcedureBuilder : BuilderBase, IProcedureBuilder
     {
 
-        #region Id1.Oracle.Builder组织执行Oracle存储过程对象 -- Base
+        #region Oracle.Builder组织执行Oracle存储过程对象 -- Base
         IDbConnection dbConnection;
 
         string _storeName = string.Empty;
@@ -34,7 +34,7 @@ namespace QWPlatform.OraDataAccess.Builders
         }
         #endregion
 
-        #region Id2.Oracle.Builder组织执行Oracle存储过程对象 -- IProcedureBuilder 成员
+        #region Oracle.Builder组织执行Oracle存储过程对象 -- IProcedureBuilder 成员
         public IProcedureBuilder Procedure(string storeName)
         {
             Dispose();

@@ -252,13 +252,10 @@ namespace QWPlatform.OraDataAccess.Builders
             {
                 try
                 {
-                    Type type1 = obj.GetType();
-                    Type type2 = typeof(T);
-                    if (!type1.Equals(type2))
+                    if (!obj.GetType().Equals(typeof(T)))
                     {
                         //自定义处理,已解决返回Int64错误BUG
-                        object o = Convert.ChangeType(obj, type2);
-                        return (T)o;
+                        return (T)Convert.ChangeType(obj, typeof(T));
                     }
                     else
                         return (T)obj;
@@ -481,8 +478,7 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             try
             {
-                var reader = OracleHelper.ExecuteReader(oracleProvider.DBConnectionString, CommandType.Text, sql, parameters);
-                return reader;
+                return OracleHelper.ExecuteReader(oracleProvider.DBConnectionString, CommandType.Text, sql, parameters);
             }
             catch (Exception ex)
             {

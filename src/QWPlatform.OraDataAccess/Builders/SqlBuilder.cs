@@ -189,19 +189,14 @@ namespace QWPlatform.OraDataAccess.Builders
         {
             OracleParameter[] paras = GetSelectParameters();
 
-            paras.GetHashCode();
-
             try
             {
                 object obj = OracleHelper.ExecuteScalar(oracleProvider.DBConnectionString, CommandType.Text, sqlText, paras);
                 if (obj != null && !(obj is DBNull))
                 {
-                    Type valueObj = obj.GetType();
-                    Type returnT = typeof(T);
-                    if (!valueObj.Equals(returnT))
+                    if (!obj.GetType().Equals(typeof(T)))
                     {
-                        object returnObj = Convert.ChangeType(obj, returnT);
-                        return (T)returnObj;
+                        return (T)Convert.ChangeType(obj, typeof(T));
                     }
                     else
                     {
@@ -263,8 +258,6 @@ namespace QWPlatform.OraDataAccess.Builders
         public bool Exists()
         {
             OracleParameter[] paras = GetSelectParameters();
-
-            paras.GetHashCode();
 
             try
             {
@@ -373,9 +366,6 @@ namespace QWPlatform.OraDataAccess.Builders
                 startRow = (startPage - 1) * pageSize;
                 enablePaging = true;
             }
-
-            OracleParameter[] paras = GetSelectParameters();
-
 
             if (enablePaging)
             {

@@ -84,7 +84,7 @@ namespace QWPlatform.OraDataAccess.Provider
 
             for (int i=0, j=originalParameters.Length; i < j; i++)
             {
-                clonedParameters[i] = (OracleParameter)((ICloneable)originalParameters[i]).Clone();
+                clonedParameters[i] = (OracleParameter)originalParameters[i].Clone();
             }
             return clonedParameters;
         }
@@ -248,7 +248,7 @@ namespace QWPlatform.OraDataAccess.Provider
             bool includeReturnValueParameter)
         {
             if (connection == null) throw new ArgumentNullException ("connection");
-            using (OracleConnection clonedConnection = (OracleConnection)((ICloneable)connection).Clone())
+            using (OracleConnection clonedConnection = (OracleConnection)connection.Clone())
             {
                 return GetSpParameterSetInternal (clonedConnection, spName, includeReturnValueParameter);
             }
